@@ -1,0 +1,8 @@
+using System;
+
+namespace DiffDesk.Core.Documents;
+
+public sealed class DocumentReadException : Exception
+{
+    public DocumentReadException(string message) : base(message) { }
+}
