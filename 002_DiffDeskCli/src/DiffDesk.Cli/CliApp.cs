@@ -193,8 +193,8 @@ public static class CliApp
         {
             text.Append(word.Kind switch
             {
-                WordKind.Delete => "[-" + word.Text + "-]",
-                WordKind.Insert => "{+" + word.Text + "+}",
+                WordKind.Deleted => "[-" + word.Text + "-]",
+                WordKind.Inserted => "{+" + word.Text + "+}",
                 _ => word.Text,
             });
         }

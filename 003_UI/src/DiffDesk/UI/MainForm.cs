@@ -305,15 +305,15 @@ internal sealed class MainForm : Form
             var r0 = _rightView.TextLength;
             switch (item.Kind)
             {
-                case ChangeKind.Same:
+                case ChangeKind.Equal:
                     Append(_leftView, item.LeftText);
                     Append(_rightView, item.RightText);
                     break;
-                case ChangeKind.Deleted:
+                case ChangeKind.Removed:
                     Append(_leftView, item.LeftText, removedColor);
                     Append(_rightView, "");
                     break;
-                case ChangeKind.Inserted:
+                case ChangeKind.Added:
                     Append(_leftView, "");
                     Append(_rightView, item.RightText, addedColor);
                     break;
@@ -354,9 +354,9 @@ internal sealed class MainForm : Form
 
     private static string Preview(DiffItem i)
     {
-        var text = i.Kind == ChangeKind.Deleted ? i.LeftText
-            : i.Kind == ChangeKind.Inserted ? i.RightText
-            : string.Concat(i.Words.Where(w => w.Kind != WordKind.Same).Select(w => (w.Kind == WordKind.Inserted ? "+ " : "- ") + w.Text.Trim() + "  "));
+        var text = i.Kind == ChangeKind.Removed ? i.LeftText
+            : i.Kind == ChangeKind.Added ? i.RightText
+            : string.Concat(i.Words.Where(w => w.Kind != WordKind.Equal).Select(w => (w.Kind == WordKind.Inserted ? "+ " : "- ") + w.Text.Trim() + "  "));
         text = text.Replace("\r", " ").Replace("\n", " ");
         return text.Length <= 160 ? text : text[..160] + "...";
     }
@@ -538,7 +538,7 @@ internal sealed class MainForm : Form
                 b.Click += (_, _) => { action(); row.Dispose(); _updates.Visible = _updates.Controls.Count > 0; };
                 row.Controls.Add(b);
             }
-            if (notice.Kind == UpdateNoticeKind.Update)
+            if (notice.Kind == UpdateNoticeKind.NewVersion)
             {
                 if (notice.ReleaseNotesUrl != null) Button("Release notes", () => OpenUrl(notice.ReleaseNotesUrl));
                 Button("Skip this version", () => _updateModel.SkipVersion(notice));
