@@ -175,9 +175,11 @@ internal sealed class MainForm : Form
         split.Panel2.Controls.Add(textGrid);
         split.HandleCreated += (_, _) =>
         {
-            try { split.SplitterDistance = Math.Max(120, Math.Min(380, split.Width / 3)); }
+            try { split.SplitterDistance = Math.Max(120, Math.Min(380, split.Height / 3)); }
             catch (ArgumentException) { } // window too short for the panels; the default distance stays
         };
+        // Mono creates the handle before the split has its size: set the distance once it has one.
+        split.SizeChanged += (_, _) => { if (split.Panel1.Height < 1 && split.Height > 160) split.SplitterDistance = Math.Max(120, Math.Min(380, split.Height / 3)); };
 
         var notice = new Label
         {
@@ -348,8 +350,10 @@ internal sealed class MainForm : Form
         {
             box.Select(start, text.Length);
             box.SelectionBackColor = back.Value;
+            box.SelectionColor = ControlPaint.Dark(back.Value); // Mono draws no back colour; a dark shade of it colours the words
         }
         box.Select(box.TextLength, 0);
+        box.SelectionColor = box.ForeColor;
     }
 
     private static string Preview(DiffItem i)
