@@ -12,7 +12,7 @@ namespace DiffDesk.Core.Logging;
 public static class AutoTicketLogging
 {
     /// <summary>The service's address: DIFFDESK_AUTOTICKET_URL, else Fernwood's own.</summary>
-    public static string ServiceUrl => Environment.GetEnvironmentVariable("DIFFDESK_AUTOTICKET_URL") is { Length: > 0 } url
+    private static string ServiceUrl => Environment.GetEnvironmentVariable("DIFFDESK_AUTOTICKET_URL") is { Length: > 0 } url
         ? url : "https://autoticket.example";
 
     /// <summary>Adds the AutoTicket sink for error events to <paramref name="configuration"/>.</summary>
@@ -23,7 +23,7 @@ public static class AutoTicketLogging
     public static string CurrentVersion() => typeof(AutoTicketLogging).Assembly.GetName().Version?.ToString(3) ?? "0.0.0";
 
     /// <summary>Masks passwords, e-mail addresses and the user name in file paths.</summary>
-    public static string Mask(string text)
+    private static string Mask(string text)
     {
         text = Regex.Replace(text, @"(?i)\b(password|passwd|pwd)(\s*[=:]\s*)\S+", "$1$2***");
         text = Regex.Replace(text, @"[\w.+-]+@[\w-]+(\.[\w-]+)+", "***@***");

@@ -71,7 +71,7 @@ public sealed class UpdateNoticeModel
     public static UpdateNoticeModel ForProduct(string version) => new(version, Path.Combine(Paths.Root, "updates.json"));
 
     /// <summary>The service's address: DIFFDESK_RATCHET_URL, else Fernwood's own.</summary>
-    public static string ServiceUrl => (Environment.GetEnvironmentVariable("DIFFDESK_RATCHET_URL") is { Length: > 0 } url
+    private static string ServiceUrl => (Environment.GetEnvironmentVariable("DIFFDESK_RATCHET_URL") is { Length: > 0 } url
         ? url : "https://ratchet.fernwood.example").TrimEnd('/');
 
     public bool MessagesOff => _choices.MessagesOff;
