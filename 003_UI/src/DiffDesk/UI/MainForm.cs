@@ -190,6 +190,7 @@ internal sealed class MainForm : Form
             Text = "DiffDesk compares the text it can read from the two files you chose. It does not read pictures or scanned pages, and it does not compare formatting (fonts, colors, spacing), comments, headers or footers, and text that moved is shown as removed in one place and added in the other. It can miss or misreport a difference, especially in PDFs. It is a comparison aid, not legal advice: review any document that matters yourself. Nothing is uploaded.",
         };
         _comparePage.Resize += (_, _) => notice.MaximumSize = new Size(Math.Max(300, _comparePage.ClientSize.Width), 0);
+        _comparePage.Resize += (_, _) => { notice.AutoSize = false; notice.Height = notice.GetPreferredSize(new Size(notice.Width, 0)).Height; }; // Mono sizes it to one line
         _comparePage.Controls.Add(split);
         _comparePage.Controls.Add(notice);
         _comparePage.Controls.Add(_summary);
