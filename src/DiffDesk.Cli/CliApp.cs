@@ -141,7 +141,7 @@ public static class CliApp
             }
             output.WriteLine($"#{item.Number} {Reports.Label(item.Kind)} [{item.Location}] {Inline(item)}");
         }
-        output.WriteLine("DiffDesk compares the text it can read from the two files you chose. It does not read pictures or scanned pages, and it does not compare formatting (fonts, colors, spacing), comments, headers or footers, and text that moved is shown as removed in one place and added in the other. It can miss or misreport a difference, especially in PDFs. It is a comparison aid, not legal advice: review any document that matters yourself.");
+        output.WriteLine(Disclaimer.Text);
 
         var exported = false;
         if (options.TryGetValue("html", out var htmlPath))
@@ -211,7 +211,7 @@ public static class CliApp
                 output.WriteLine(AppLicense.StatusText());
                 output.WriteLine(AppLicense.IsPaidEdition
                     ? (EditionPolicy.RedlineAllowed() ? "Paid features are on, including the Word redline export." : "Paid features are on (Word redline export is not part of this plan).")
-                    : $"Free edition: the first {2000:N0} words of each file, on screen only.");
+                    : $"Free edition: the first {EditionPolicy.FreeWordLimit:N0} words of each file, on screen only.");
                 return 0;
             case "trial" when args.Length == 2:
                 {

@@ -24,7 +24,7 @@ public static class Reports
         b.Append($"<tr><th>Revised</th><td>{E(r.Right.FileName)} <span class=\"small\">({E(r.Right.Format)}, SHA-256 {r.Right.Sha256[..16]}...)</span></td></tr>");
         b.Append($"<tr><th>Compared</th><td>{r.ComparedUtc.ToString("yyyy-MM-dd HH:mm 'UTC'", CultureInfo.InvariantCulture)} with DiffDesk {E(appVersion)}; ignore case: {YesNo(r.Options.IgnoreCase)}, ignore spacing: {YesNo(r.Options.IgnoreWhitespace)}</td></tr>");
         b.Append($"<tr><th>Summary</th><td>{(r.Diff.Identical ? "No differences found in the text DiffDesk could read." : $"{s.Changes} changed place(s): {s.ParagraphsChanged} edited, {s.ParagraphsAdded} added, {s.ParagraphsRemoved} removed; {s.WordsInserted} word(s) inserted, {s.WordsDeleted} word(s) deleted.")}</td></tr></table>");
-        b.Append($"<div class=\"note\">{E("DiffDesk compares the text it can read from the two files you chose. It does not read pictures or scanned pages, and it does not compare formatting (fonts, colors, spacing), comments, headers or footers, and text that moved is shown as removed in one place and added in the other. It can miss or misreport a difference, especially in PDFs. It is a comparison aid, not legal advice: review any document that matters yourself.")}</div>");
+        b.Append($"<div class=\"note\">{E(Disclaimer.Text)}</div>");
         foreach (var n in r.Notes)
         {
             b.Append($"<div class=\"note\">{E(n)}</div>");
