@@ -65,7 +65,7 @@ public static class RedlineWriter
                 default:
                     foreach (var w in item.Words)
                     {
-                        paragraph.Append(w.Kind == WordKind.Deleted ? (OpenXmlElement)Del(w.Text) : w.Kind == WordKind.Inserted ? Ins(w.Text) : Plain(w.Text));
+                        paragraph.Append(w.Kind == WordKind.Deleted ? Del(w.Text) : w.Kind == WordKind.Inserted ? Ins(w.Text) : Plain(w.Text));
                     }
                     break;
             }

@@ -81,7 +81,7 @@ internal sealed class MainForm : Form
         Controls.Add(_updates);
         Controls.Add(bottom);
 
-        AppLicense.LicenseChanged += () => BeginInvoke(new System.Action(RefreshEdition));
+        AppLicense.LicenseChanged += () => BeginInvoke(new Action(RefreshEdition));
         Load += async (_, _) => { RefreshEdition(); await CheckForUpdateAsync(); await RevalidateAsync(); };
         ThemeManager.Attach(this);
         FormClosing += (_, _) => { _settings.IgnoreCase = _ignoreCase.Checked; _settings.IgnoreWhitespace = _ignoreSpace.Checked; SettingsStore.Save(_settings); };
@@ -105,7 +105,7 @@ internal sealed class MainForm : Form
         top.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));
         top.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100f));
         top.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));
-        void Pathrow(string label, TextBox box, Action<string> set)
+        void PathRow(string label, TextBox box, Action<string> set)
         {
             var browse = new Button { Text = "Browse...", AutoSize = true, AccessibleName = "Browse for " + label.ToLowerInvariant() + " file" };
             browse.Click += (_, _) => { var p = Pick(label); if (p != null) set(p); };
@@ -113,8 +113,8 @@ internal sealed class MainForm : Form
             top.Controls.Add(box);
             top.Controls.Add(browse);
         }
-        Pathrow("Original", _leftPath, f => _leftPath.Text = f);
-        Pathrow("Revised", _rightPath, f => _rightPath.Text = f);
+        PathRow("Original", _leftPath, f => _leftPath.Text = f);
+        PathRow("Revised", _rightPath, f => _rightPath.Text = f);
         var options = new FlowLayoutPanel { AutoSize = true, Dock = DockStyle.Fill };
         options.Controls.Add(_ignoreCase);
         options.Controls.Add(_ignoreSpace);
@@ -125,17 +125,17 @@ internal sealed class MainForm : Form
 
         // Export row.
         var save = new FlowLayoutPanel { Dock = DockStyle.Top, AutoSize = true, Padding = new Padding(4) };
-        void Exportbutton(string text, System.Action act)
+        void RowButton(string text, Action act)
         {
             var b = new Button { Text = text, AutoSize = true };
             b.Click += (_, _) => act();
             save.Controls.Add(b);
         }
-        Exportbutton("Save report (HTML)...", () => Export("html"));
-        Exportbutton("Save list (CSV)...", () => Export("csv"));
-        Exportbutton("Save Word redline...", () => Export("redline"));
-        Exportbutton("Previous change", () => Step(-1));
-        Exportbutton("Next change", () => Step(1));
+        RowButton("Save report (HTML)...", () => Export("html"));
+        RowButton("Save list (CSV)...", () => Export("csv"));
+        RowButton("Save Word redline...", () => Export("redline"));
+        RowButton("Previous change", () => Step(-1));
+        RowButton("Next change", () => Step(1));
 
         // Middle: changed-places list above the two texts.
         _changes.Columns.AddRange(new[]
@@ -282,14 +282,12 @@ internal sealed class MainForm : Form
         _changes.Items.Clear();
         foreach (var item in r.Diff.Changes)
         {
-            var where = item.Location;
-            var preview = Preview(item);
             _changes.Items.Add(new ListViewItem(new[]
             {
                 item.Number.ToString(),
                 Reports.Label(item.Kind),
-                where,
-                preview,
+                item.Location,
+                Preview(item),
             }) { Tag = item });
         }
         _changes.EndUpdate();
